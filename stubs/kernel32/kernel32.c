@@ -82,10 +82,12 @@ void *CreateFileW(const uint16_t *fileName, uint32_t desiredAccess, uint32_t sha
                   uint32_t creationDisposition, uint32_t flagsAndAttributes, void *templateFile)
 {
     char path[PATH_MAX];
+    const char *device;
     int fd;
     handle_t *handle;
 
     device_path(fileName, path);
+    device = strrchr(path, '/') + 1;
     fd = open(path, desiredAccess & GENERIC_WRITE ? O_RDWR : O_RDONLY);
     if (fd < 0) {
         fail(errno == ENOENT ? ERROR_FILE_NOT_FOUND : ERROR_ACCESS_DENIED);
@@ -94,7 +96,7 @@ void *CreateFileW(const uint16_t *fileName, uint32_t desiredAccess, uint32_t sha
     handle = calloc(1, sizeof *handle);
     handle->fd = fd;
     handle->drive = drive_number(path);
-    handle->volume = fileName[5] == ':' ? (fileName[4] & ~0x20) - 'A' : -1;
+    handle->volume = device[0] && !device[1] ? (device[0] & ~0x20) - 'A' : -1; /* \\.\X: gives the entry X */
     return handle;
 }
 

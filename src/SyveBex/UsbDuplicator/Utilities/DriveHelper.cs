@@ -44,8 +44,7 @@ namespace SyveBex.UsbDuplicator.Utilities
         /// </summary>
         internal static bool IsVolumeMounted(SafeFileHandle volumeHandle)
         {
-            uint bytesReturned;
-            return NativeMethods.DeviceIoControl(volumeHandle, FsctlIsVolumeMounted, IntPtr.Zero, 0, null, 0, out bytesReturned, IntPtr.Zero);
+            return TryControl(volumeHandle, FsctlIsVolumeMounted, null);
         }
 
         internal static long GetDriveSize(SafeFileHandle driveHandle)
@@ -76,9 +75,7 @@ namespace SyveBex.UsbDuplicator.Utilities
                 {
                     // STORAGE_DEVICE_NUMBER is DeviceType, DeviceNumber and PartitionNumber, three uints.
                     byte[] deviceNumber = new byte[12];
-                    uint bytesReturned;
-                    if (!volumeHandle.IsInvalid && NativeMethods.DeviceIoControl(volumeHandle, IoctlStorageGetDeviceNumber, IntPtr.Zero, 0,
-                        deviceNumber, (uint)deviceNumber.Length, out bytesReturned, IntPtr.Zero))
+                    if (!volumeHandle.IsInvalid && TryControl(volumeHandle, IoctlStorageGetDeviceNumber, deviceNumber))
                         result.Add(new RemovableMediaDevice { DriveIndex = BitConverter.ToInt32(deviceNumber, 4), VolumeLetter = volumeLetter });
                 }
             }
@@ -88,10 +85,15 @@ namespace SyveBex.UsbDuplicator.Utilities
 
         private static void Control(SafeFileHandle handle, uint ioControlCode, byte[] outBuffer)
         {
-            uint bytesReturned;
-            if (!NativeMethods.DeviceIoControl(handle, ioControlCode, IntPtr.Zero, 0, outBuffer,
-                outBuffer == null ? 0 : (uint)outBuffer.Length, out bytesReturned, IntPtr.Zero))
+            if (!TryControl(handle, ioControlCode, outBuffer))
                 throw new IOException("DeviceIoControl failed.", new Win32Exception());
+        }
+
+        private static bool TryControl(SafeFileHandle handle, uint ioControlCode, byte[] outBuffer)
+        {
+            uint bytesReturned;
+            return NativeMethods.DeviceIoControl(handle, ioControlCode, IntPtr.Zero, 0, outBuffer,
+                outBuffer == null ? 0 : (uint)outBuffer.Length, out bytesReturned, IntPtr.Zero);
         }
     }
 }
