@@ -22,6 +22,7 @@
 #define ERROR_NOT_READY 21
 #define ERROR_SECTOR_NOT_FOUND 27
 #define ERROR_WRITE_FAULT 29
+#define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 
 /*
@@ -106,6 +107,8 @@ int WriteFile(handle_t *handle, const void *buffer, uint32_t count, uint32_t *wr
     ssize_t result;
 
     *written = 0;
+    if (count % 512 != 0) /* a raw drive takes whole sectors only */
+        return fail(ERROR_INVALID_PARAMETER);
     if (fstat(handle->fd, &status) != 0 || handle->position + count > status.st_size)
         return fail(ERROR_SECTOR_NOT_FOUND);
     if ((result = pwrite(handle->fd, buffer, count, handle->position)) < 0)

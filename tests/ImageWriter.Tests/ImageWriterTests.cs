@@ -77,10 +77,12 @@ namespace SyveBex.UsbDuplicator.ImageWriter.Tests
                 DriveHelper.GetRemovableMediaDevices().Select(device => device.ToString()));
         }
 
-        [Fact]
-        public void WriteImage_FillsEachDriveUpToItsSize()
+        [Theory]
+        [InlineData(ChunkLength * 5 / 2)]
+        [InlineData(ChunkLength * 5 / 2 + 100)] // the last sector is part filled.
+        public void WriteImage_FillsEachDriveUpToItsSize(int imageLength)
         {
-            byte[] image = this.CreateImage(ChunkLength * 5 / 2);
+            byte[] image = this.CreateImage(imageLength);
             string largeDrive = this.AddDrive(1, 4 * ChunkLength, "E");
             string smallDrive = this.AddDrive(2, 2 * ChunkLength, "F");
             ImageWriter writer = this.CreateWriter();

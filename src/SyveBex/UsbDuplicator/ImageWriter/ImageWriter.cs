@@ -136,6 +136,11 @@ namespace SyveBex.UsbDuplicator.ImageWriter
                             throw new ImageException(ExceptionSource.OperationCancelled, "Image writing was cancelled.",
                                 new OperationCanceledException("The image writing was cancelled."));
 
+                        // A drive takes whole sectors only, so the last chunk is padded with zeros
+                        // up to the next sector.
+                        int sectorBytes = (int)((lastBytesRead + SectorSize - 1) / SectorSize * SectorSize);
+                        Array.Clear(lastBuffer, lastBytesRead, sectorBytes - lastBytesRead);
+
                         // start writing to all devices.
                         for (int i = 0; i < driveHandles.Length; i++)
                         {
@@ -147,7 +152,7 @@ namespace SyveBex.UsbDuplicator.ImageWriter
                                 // This cuts the chunk to what still fits on this drive. For
                                 // example, with driveSize 1,000,000 and bytesRead 524,288, it
                                 // writes min(524,288, 475,712) = 475,712 bytes.
-                                int inDriveBytes = (int)Math.Min(lastBytesRead, driveSize - bytesRead);
+                                int inDriveBytes = (int)Math.Min(sectorBytes, driveSize - bytesRead);
                                 SafeFileHandle driveHandle = driveHandles[i];
                                 // The delegate's BeginInvoke runs WriteData on a thread pool
                                 // thread. Every drive gets the same buffer, and WriteData only
