@@ -243,9 +243,7 @@ namespace SyveBex.UsbDuplicator.ImageWriter
         {
             Contract.Requires(value > 0, "value > 0");
 
-            bool result = value % SectorSize == 0;
-
-            return result;
+            return value % SectorSize == 0;
         }
 
         /// <summary>
@@ -328,9 +326,8 @@ namespace SyveBex.UsbDuplicator.ImageWriter
             {
                 // FileShare.Read lets other readers open the image but keeps writers out while it
                 // is being read.
-                FileStream result = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferLength,
+                return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferLength,
                     FileOptions.SequentialScan);
-                return result;
             }
             catch (ArgumentException e) // non-file device on non-NTFS.
             {
@@ -384,10 +381,9 @@ namespace SyveBex.UsbDuplicator.ImageWriter
 
             if (result.IsInvalid)
             {
-                IOException exception;
                 // GetHRForLastWin32Error turns the CreateFile error into the HResult of the
                 // IOException.
-                throw new ImageException(ExceptionSource.UnableToAccessVolume, "Unable to open volume.", exception = new IOException("Unable to open volume.",
+                throw new ImageException(ExceptionSource.UnableToAccessVolume, "Unable to open volume.", new IOException("Unable to open volume.",
                     Marshal.GetHRForLastWin32Error()));
             }
 
@@ -433,8 +429,7 @@ namespace SyveBex.UsbDuplicator.ImageWriter
 
             if (result.IsInvalid)
             {
-                IOException exception;
-                throw new ImageException(ExceptionSource.UnableToAccessDevice, "Unable to open drive.", exception = new IOException("Unable to open drive.",
+                throw new ImageException(ExceptionSource.UnableToAccessDevice, "Unable to open drive.", new IOException("Unable to open drive.",
                     Marshal.GetHRForLastWin32Error()));
             }
 
