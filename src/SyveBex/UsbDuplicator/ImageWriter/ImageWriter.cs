@@ -557,7 +557,7 @@ namespace SyveBex.UsbDuplicator.ImageWriter
         }
 
         [ContractInvariantMethod]
-        protected void ObjectInvariant()
+        private void ObjectInvariant()
         {
             Contract.Invariant(!string.IsNullOrEmpty(this.imagePath), 
                 "!string.IsNullOrEmpty(this.imagePath)");
